@@ -220,9 +220,9 @@ namespace taltalor.mgrep
 							pluslines = added > 0 ? added : 0;
 					}
 
-					// For "C:\logs\*.txt", the mask is "*.txt" and the path is "C:\logs\". A bare
-					// mask searches the current directory.
-					string[] filepath = mgrepfiles.Split('\\');
+					// For "C:\logs\*.txt" or "/logs/*.txt", the mask is "*.txt" and the path is "C:\logs\"
+					// or "/logs/". A bare mask searches the current directory.
+					string[] filepath = mgrepfiles.Split('\\', '/');
 					string filemask = filepath[filepath.Length - 1];
 					pathpart = mgrepfiles.Replace(filemask, "");
 					if (pathpart == "")
